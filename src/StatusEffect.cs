@@ -1,5 +1,8 @@
 using System;
 
+// Les effets qu'une compétence peut appliquer
+public enum EffectType { Poison, Stun, Shield, ATKBoost, DefBoost }
+
 /// <summary>
 /// Plain C# class rather than a Resource, so it is not exported or saved with skills.
 /// </summary>
