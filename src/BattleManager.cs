@@ -202,7 +202,8 @@ public partial class BattleManager : Node
         UpdateSkillUI();
         SelectDefaultTarget();
 
-        bool isMyTurn = (Multiplayer.IsServer() && _activeFighter.TeamId == 1) || (!Multiplayer.IsServer() && _activeFighter.TeamId == 2);
+        // Hors ligne (Jouer), le joueur seul joue les deux équipes
+        bool isMyTurn = Multiplayer.MultiplayerPeer is OfflineMultiplayerPeer || (Multiplayer.IsServer() && _activeFighter.TeamId == 1) || (!Multiplayer.IsServer() && _activeFighter.TeamId == 2);
         SkillContainer.Visible = isMyTurn;
     }
 
