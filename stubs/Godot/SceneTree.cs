@@ -87,7 +87,7 @@ namespace Godot
         private void Step(double delta)
         {
             _multiplayer.Poll();
-            while (_input.TryDequeue(out var line)) Command(line);
+            if (_input.TryDequeue(out var line)) Command(line); // one a frame, so that each sees the last one's scene
             foreach (var timer in _timers.ToList())
                 if ((timer.TimeLeft -= delta) <= 0)
                 {
