@@ -49,7 +49,6 @@ namespace Godot
         private readonly List<Node> _children = new();
         private bool _readied;
         internal SceneTree Tree;
-        internal bool QueuedForDeletion;
 
         public string Name { get; set; } = "";
         public string SceneFilePath { get; set; } = "";
@@ -82,11 +81,7 @@ namespace Godot
             node.Exit();
         }
 
-        public void QueueFree()
-        {
-            QueuedForDeletion = true;
-            Tree?.FreeQueue.Add(this);
-        }
+        public void QueueFree() => Tree?.FreeQueue.Add(this);
 
         // Enters the tree top-down; _Ready runs once, children before their parent.
         internal void Enter(SceneTree tree)
