@@ -26,12 +26,17 @@ namespace Godot
         // at, and runs on this copy too when it is aimed here and CallLocal allows it.
         internal Error Call(Node node, long peerId, string method, object[] args)
         {
-            var info = node.GetType().GetMethod(method, Methods);
-            var rpc = info?.GetCustomAttribute<RpcAttribute>();
+            var (info, rpc) = RpcMethod(node, method);
             if (rpc == null) return Error.Failed;
             if (peerId != GetUniqueId()) MultiplayerPeer.Send(peerId, JsonSerializer.Serialize(new Packet { Path = node.GetPath(), Method = method, Args = args }));
             if (rpc.CallLocal && (peerId == 0 || peerId == GetUniqueId())) info.Invoke(node, args);
             return Error.Ok;
+        }
+
+        private static (MethodInfo, RpcAttribute) RpcMethod(Node node, string method)
+        {
+            var info = node?.GetType().GetMethod(method, Methods);
+            return (info, info?.GetCustomAttribute<RpcAttribute>());
         }
 
         internal void Spawned(MultiplayerSpawner spawner, Node node) =>
@@ -55,8 +60,7 @@ namespace Godot
                     (node as MultiplayerSpawner)?.Spawn(packet.Scene, packet.Name);
                     continue;
                 }
-                var info = node?.GetType().GetMethod(packet.Method, Methods);
-                var rpc = info?.GetCustomAttribute<RpcAttribute>();
+                var (info, rpc) = RpcMethod(node, packet.Method);
                 // Authority methods are taken only from the host, the authority of every node.
                 if (rpc == null || rpc.Mode == RpcMode.Disabled || rpc.Mode == RpcMode.Authority && received.From != 1) continue;
                 var parameters = info.GetParameters();

@@ -116,16 +116,23 @@ namespace Godot
             {
                 if (line.StartsWith("["))
                 {
-                    if (properties.Count > 0) made = Make(properties);
-                    if (properties.Count > 0 && id != null) _references["SubResource" + id] = made;
+                    if (properties.Count > 0)
+                    {
+                        made = Make(properties);
+                        if (id != null) _references["SubResource" + id] = made;
+                    }
                     properties.Clear();
-                    id = line.Contains(" id=\"") ? line.Split(" id=\"")[1].Split('"')[0] : null;
-                    if (line.StartsWith("[ext_resource")) _references["ExtResource" + id] = line.Split(" path=\"")[1].Split('"')[0];
+                    id = Attribute(line, "id");
+                    if (line.StartsWith("[ext_resource")) _references["ExtResource" + id] = Attribute(line, "path");
                 }
                 else if (line.Contains(" = ")) properties.Add(line.Split(" = ", 2));
             }
             return made;
         }
+
+        // A section header's name="value", or null.
+        private static string Attribute(string header, string name) =>
+            header.Contains($" {name}=\"") ? header.Split($" {name}=\"")[1].Split('"')[0] : null;
 
         private Resource Make(List<string[]> properties)
         {
