@@ -231,6 +231,8 @@ public partial class BattleManager : Node
 
         if (attacker == null) return;
         if (_isResolvingSkill || attacker != _activeFighter || !attacker.IsAlive()) return;
+        // En réseau, l'hôte n'agit que pour l'équipe 1 et l'autre joueur que pour l'équipe 2
+        if (Multiplayer.MultiplayerPeer is not OfflineMultiplayerPeer && (Multiplayer.GetRemoteSenderId() == 1) != (attacker.TeamId == 1)) return;
         if (attacker.Skills == null || skillIndex < 0 || skillIndex >= attacker.Skills.Count) return;
         
         SkillData skill = attacker.Skills[skillIndex];
@@ -252,10 +254,12 @@ public partial class BattleManager : Node
             var allies = allAlive.Where(f => f.TeamId == attacker.TeamId).ToList();
 
             // Détermination des cibles de cette action
-            if (action.Target == TargetGroup.SingleEnemy || action.Target == TargetGroup.SingleAlly)
+            if (action.Target == TargetGroup.SingleEnemy)
             {
                 if (primaryTarget != null && primaryTarget.IsAlive()) targets.Add(primaryTarget);
             }
+            // La cible choisie est toujours un ennemi : l'allié visé est le combattant actif
+            else if (action.Target == TargetGroup.SingleAlly) targets.Add(attacker);
             else if (action.Target == TargetGroup.AllEnemies) targets.AddRange(enemies);
             else if (action.Target == TargetGroup.AllAllies) targets.AddRange(allies);
             else if (action.Target == TargetGroup.Self) targets.Add(attacker);

@@ -82,7 +82,7 @@ public class BattleRuleTests
     {
         var (tree, battle) = Battle(
             Spawn(1, Feu, 100, 0, 1000, 0, Attack, Effect("Rage", 2, ATKBoost, 2, TargetGroup.Self), Effect("Étourdir", 0, Stun, 1, TargetGroup.SingleEnemy)),
-            Spawn(2, Feu, 1, 250, 1000, 0, Attack, Effect("Garde", 0, DefBoost, 2, TargetGroup.Self)));
+            Spawn(2, Feu, 1, 250, 1000, 0, Attack, Effect("Garde", 0, DefBoost, 2, TargetGroup.SingleAlly)));
         var (attacker, target) = (tree.Fighter(0), tree.Fighter(1));
 
         Use(tree, "Rage");

@@ -21,6 +21,8 @@ namespace Godot
         public event Action<long> PeerConnected;
         public bool IsServer() => MultiplayerPeer.IsServer;
         public int GetUniqueId() => MultiplayerPeer.GetUniqueId();
+        public int GetRemoteSenderId() => (int)_sender;
+        private long _sender; // the peer whose call runs now, 0 outside of one
 
         // An [Rpc] method aimed at peer peerId (0: every peer) is sent to the other copies it is aimed
         // at, and runs on this copy too when it is aimed here and CallLocal allows it.
@@ -29,8 +31,16 @@ namespace Godot
             var (info, rpc) = RpcMethod(node, method);
             if (rpc == null) return Error.Failed;
             if (peerId != GetUniqueId()) MultiplayerPeer.Send(peerId, JsonSerializer.Serialize(new Packet { Path = node.GetPath(), Method = method, Args = args }));
-            if (rpc.CallLocal && (peerId == 0 || peerId == GetUniqueId())) info.Invoke(node, args);
+            if (rpc.CallLocal && (peerId == 0 || peerId == GetUniqueId())) Invoke(info, node, args, GetUniqueId());
             return Error.Ok;
+        }
+
+        private void Invoke(MethodInfo info, Node node, object[] args, long sender)
+        {
+            var outer = _sender;
+            _sender = sender;
+            info.Invoke(node, args);
+            _sender = outer;
         }
 
         private static (MethodInfo, RpcAttribute) RpcMethod(Node node, string method)
@@ -64,7 +74,7 @@ namespace Godot
                 // Authority methods are taken only from the host, the authority of every node.
                 if (rpc == null || rpc.Mode == RpcMode.Disabled || rpc.Mode == RpcMode.Authority && received.From != 1) continue;
                 var parameters = info.GetParameters();
-                info.Invoke(node, packet.Args.Select((arg, i) => ((JsonElement)arg).Deserialize(parameters[i].ParameterType)).ToArray());
+                Invoke(info, node, packet.Args.Select((arg, i) => ((JsonElement)arg).Deserialize(parameters[i].ParameterType)).ToArray(), received.From);
             }
         }
 
