@@ -169,8 +169,8 @@ public partial class BattleSetup : Control
         if (TeamInput.GetItemIndex(teamId) < 0) return;
 
         // L'HÔTE redistribue à TOUT LE MONDE (lui-même compris) l'ajout du personnage.
-        Rpc(nameof(SyncFighterToEveryone), preset.FighterName, (int)preset.MaxHp, (int)preset.AttackPower, (int)preset.Speed,
-            (int)preset.Element, (int)preset.Defense, (int)preset.CritRate, (int)preset.CritDamage, teamId, presetPath);
+        Rpc(nameof(SyncFighterToEveryone), preset.FighterName, preset.MaxHp, preset.AttackPower, preset.Speed,
+            (int)preset.Element, preset.Defense, preset.CritRate, preset.CritDamage, teamId, presetPath);
     }
 
     /// <summary>
