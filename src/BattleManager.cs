@@ -183,10 +183,6 @@ public partial class BattleManager : Node
         }
     }
 
-    // ==========================================
-    // GESTION DES TOURS (RPCs) SUITE
-    // ==========================================
-    
     private void StartTurn()
     {
         _activeFighter.SetActiveTurn(true);
