@@ -254,11 +254,10 @@ public partial class BattleManager : Node
             {
                 if (primaryTarget != null && primaryTarget.IsAlive()) targets.Add(primaryTarget);
             }
-            // La cible choisie est toujours un ennemi : l'allié visé est le combattant actif
-            else if (action.Target == TargetGroup.SingleAlly) targets.Add(attacker);
             else if (action.Target == TargetGroup.AllEnemies) targets.AddRange(enemies);
             else if (action.Target == TargetGroup.AllAllies) targets.AddRange(allies);
-            else if (action.Target == TargetGroup.Self) targets.Add(attacker);
+            // La cible choisie est toujours un ennemi : l'allié visé est le combattant actif
+            else if (action.Target == TargetGroup.Self || action.Target == TargetGroup.SingleAlly) targets.Add(attacker);
             else if (action.Target == TargetGroup.RandomEnemies) targets.AddRange(enemies.OrderBy(x => GD.Randf()).Take(action.TargetCount));
             else if (action.Target == TargetGroup.RandomAllies) targets.AddRange(allies.OrderBy(x => GD.Randf()).Take(action.TargetCount));
 
